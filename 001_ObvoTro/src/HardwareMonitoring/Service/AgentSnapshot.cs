@@ -1,0 +1,20 @@
+using ObvoTro.AutonomicMonitoring.Contracts;
+using System.Management;
+using System.Security.Cryptography;
+using System.ServiceProcess;
+using System.Text.Json;
+
+namespace ObvoTro.HardwareMonitoring.Service;
+
+/// <summary>
+/// One collection pass: raw sensor JSON, throttle state, agent status and version, how long
+/// collection took, and per-device storage readings.
+/// </summary>
+sealed record AgentSnapshot(
+    DateTimeOffset CapturedAt,
+    string LibreJson,
+    ThermalReading Throttle,
+    string AgentStatus,
+    string AgentVersion,
+    long CollectionDurationMilliseconds,
+    IReadOnlyList<StorageReading> StorageDevices);
