@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ObvoTro.AutonomicMonitoring.Common.Telemetry;
 
 namespace ObvoTro.HardwareMonitoring.Service
 {
