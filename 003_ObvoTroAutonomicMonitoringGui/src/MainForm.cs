@@ -94,8 +94,8 @@ internal sealed class MainForm : Form
             RowHeadersVisible = false,
             // Должно вмещаться 3 строки; длинная диагностика переносится внутри ячейки.
             Height = 170,
-            DefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True },
-            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True }
+            DefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True, Font = DefaultFont, ForeColor = SystemColors.ControlText },
+            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True, Font = DefaultFont, ForeColor = SystemColors.ControlText }
         };
         _refreshReadiness = new Button { Text = "Повторить проверку", AutoSize = true };
         _timer = new System.Windows.Forms.Timer { Interval = 2000 };
@@ -640,7 +640,7 @@ internal sealed class MainForm : Form
             if (service.Status == expected) return;
             await Task.Delay(300);
         }
-        throw new TimeoutException("Служба не перешла в ожидаемое состояние за 30 секунд.");
+        throw new System.TimeoutException("Служба не перешла в ожидаемое состояние за 30 секунд.");
     }
 
     private static GroupBox NewGroup(string text) => new()
@@ -737,10 +737,10 @@ internal sealed class MainForm : Form
         root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     /// <summary>
-    /// A missing or unparsable date yields null, so the label shows "—".
+    /// A missing, null or unparsable date yields null, so the label shows "—".
     /// </summary>
     private static DateTimeOffset? Date(JsonElement root, string property) =>
-        root.TryGetProperty(property, out var value) && value.TryGetDateTimeOffset(out var date) ? date : null;
+        root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String && value.TryGetDateTimeOffset(out var date) ? date : null;
 
     private static (int Count, long Bytes) ReadOutboxSnapshot()
     {

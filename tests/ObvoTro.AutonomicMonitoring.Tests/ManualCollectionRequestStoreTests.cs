@@ -3,7 +3,7 @@ using ObvoTro.AutonomicMonitoring.Common;
 namespace ObvoTro.AutonomicMonitoring.Tests;
 
 /// <summary>
-/// Tests that use the agent's data directory run one at a time.
+/// Tests that use the agent's data directory or change PATH run one at a time.
 /// </summary>
 [CollectionDefinition(Name)]
 public sealed class DataDirectoryCollection
