@@ -94,7 +94,7 @@ internal sealed class MainForm : Form
             RowHeadersVisible = false,
             // Должно вмещаться 3 строки; длинная диагностика переносится внутри ячейки.
             Height = 170,
-            DefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True, Font = DefaultFont, ForeColor = SystemColors.ControlText },
+            DefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True, Font = DefaultFont, ForeColor = SystemColors.ControlText, SelectionBackColor = SystemColors.Highlight, SelectionForeColor = SystemColors.HighlightText },
             ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { WrapMode = DataGridViewTriState.True, Font = DefaultFont, ForeColor = SystemColors.ControlText }
         };
         _refreshReadiness = new Button { Text = "Повторить проверку", AutoSize = true };
