@@ -82,8 +82,9 @@ internal sealed class AutonomicMonitoringWorker(
             }
 
             await UploadAsync(configuration, tokens, cancellationToken);
-            statusStore.Update(status => status with { State = "running", LastError = null, QueuedPackages = outbox.Count });
-            TechnicalLog.Write($"Tick complete; {outbox.Count} package(s) queued.");
+            var queued = outbox.Count;
+            statusStore.Update(status => status with { State = "running", LastError = null, QueuedPackages = queued });
+            TechnicalLog.Write($"Tick complete; {queued} package(s) queued.");
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
