@@ -219,7 +219,7 @@ internal sealed class MainForm : Form
             AutoSize = true,
             Padding = new Padding(8)
         };
-        var inner = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1 };
+        var inner = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
         inner.Controls.Add(_readiness);
         inner.Controls.Add(_refreshReadiness);
         group.Controls.Add(inner);

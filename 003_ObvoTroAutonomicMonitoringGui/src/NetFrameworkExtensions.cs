@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Diagnostics;
 
 namespace ObvoTro.AutonomicMonitoring.Gui;
 
@@ -10,8 +10,8 @@ internal static class NetFrameworkExtensions
     extension(Environment)
     {
         /// <summary>
-        /// The path of the wizard's own executable.
+        /// The path of the executable that started this process, as .NET's own member gives it.
         /// </summary>
-        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+        public static string? ProcessPath => Process.GetCurrentProcess().MainModule?.FileName;
     }
 }
