@@ -83,16 +83,20 @@ public sealed class AgentConfigurationStore
         Directory.CreateDirectory(AgentConstants.DataDirectory);
 
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(tokens, JsonOptions);
-        // LocalMachine scope lets any account on this machine decrypt, which is why the file ACL
-        // is tightened afterwards.
+        // LocalMachine scope lets any account on this machine decrypt (the wizard's administrator
+        // and the service's SYSTEM account both must), which is why the file ACL is restricted
+        // before the file holds any byte.
         var encrypted = ProtectedData.Protect(plaintext, Entropy, DataProtectionScope.LocalMachine);
         var temporaryPath = AgentConstants.TokenFilePath + ".tmp";
         // Writing to a temp file then moving over the target means readers never see a
-        // half-written token file.
-        File.WriteAllBytes(temporaryPath, encrypted);
+        // half-written token file. The temp file stays open unshared until its ACL is restricted,
+        // so no other account can open it under inherited permissions; the move keeps that ACL.
+        using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            ApplyRestrictedAcl(temporaryPath);
+            stream.Write(encrypted, 0, encrypted.Length);
+        }
         File.Move(temporaryPath, AgentConstants.TokenFilePath, overwrite: true);
-        // The ACL is applied after the move, so the final file briefly has inherited permissions.
-        ApplyRestrictedAcl(AgentConstants.TokenFilePath);
     }
 
     public AgentTokens? LoadTokens()
