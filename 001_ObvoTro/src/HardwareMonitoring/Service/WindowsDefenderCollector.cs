@@ -73,7 +73,9 @@ internal sealed class WindowsDefenderCollector
                 {
                     foreach (string name in new[] { "AMRunningMode", "AntivirusEnabled", "RealTimeProtectionEnabled", "BehaviorMonitorEnabled", "IoavProtectionEnabled", "NISEnabled", "AntivirusSignatureLastUpdated", "AntivirusSignatureAge", "QuickScanAge", "FullScanAge" })
                     {
-                        values[ToCamelCase(name)] = Normalize(item[name]);
+                        // WMI hands a CIM datetime over as a DMTF string; it is parsed here so
+                        // Normalize exports it as a UTC value.
+                        values[ToCamelCase(name)] = Normalize(item.Properties[name].Type == CimType.DateTime && item[name] is string dmtf ? ManagementDateTimeConverter.ToDateTime(dmtf) : item[name]);
                     }
                     // Only the first MpComputerStatus instance is read; if none is returned, the
                     // values stay empty but the read still counts as succeeded.
