@@ -54,6 +54,7 @@ internal sealed class MainForm : Form
     private AgentIdentity? _testedIdentity;
     private bool _readinessRunning;
     private bool _serviceRunning;
+    private bool _busy;
 
     public MainForm()
     {
@@ -148,7 +149,13 @@ internal sealed class MainForm : Form
         _sendMonitoring.Click += async (_, _) => await QueueManualCollectionAsync(ManualCollectionKind.Monitoring);
         _sendInventory.Click += async (_, _) => await QueueManualCollectionAsync(ManualCollectionKind.Inventory);
         _refreshReadiness.Click += async (_, _) => await RefreshReadinessAsync();
-        _timer.Tick += (_, _) => RefreshStatus();
+        // While an operation runs, the tick still updates the labels but puts the buttons back off,
+        // so the busy guard holds until the operation ends.
+        _timer.Tick += (_, _) =>
+        {
+            RefreshStatus();
+            if (_busy) SetButtonsEnabled(false);
+        };
         // Stops the two-second refresh once the window is closed so no further ticks run.
         FormClosed += (_, _) => _timer.Stop();
         // The slow vendor-tool probe starts only after the window is visible; the constructor
@@ -529,6 +536,7 @@ internal sealed class MainForm : Form
         // All action buttons are off while any operation runs, so a save, test or service command
         // cannot overlap another.
         SetButtonsEnabled(false);
+        _busy = true;
         try
         {
             await action();
@@ -542,6 +550,7 @@ internal sealed class MainForm : Form
         finally
         {
             // Любой промежуточный refresh не должен оставлять кнопки необратимо выключенными.
+            _busy = false;
             SetButtonsEnabled(true);
             // Runs after the blanket re-enable, so the service and send buttons end up narrowed
             // again to what the current service state allows.
