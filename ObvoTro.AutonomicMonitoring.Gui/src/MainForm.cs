@@ -1,13 +1,6 @@
-using System;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.Linq;
 using System.ServiceProcess;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using ObvoTro.AutonomicMonitoring.Common;
 
 namespace ObvoTro.AutonomicMonitoring.Gui;

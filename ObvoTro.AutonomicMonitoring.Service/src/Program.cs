@@ -1,17 +1,10 @@
 using ObvoTro.AutonomicMonitoring;
-using ObvoTro.AutonomicMonitoring.Contracts;
 using ObvoTro.HardwareMonitoring.Service;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using ObvoTro.AutonomicMonitoring.Service;
 using System.Diagnostics;
-using System.Linq;
-using System.Management;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 // Runs below normal priority so monitoring yields CPU to the host's own workloads.
 try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal; } catch { /* Host policy can deny priority changes. */ }
@@ -65,8 +58,8 @@ if (captureIndex >= 0)
             batch.Collections
         };
         // Web defaults give camelCase property names in the output.
-        var json = System.Text.Json.JsonSerializer.Serialize(result, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true });
-        await File.WriteAllTextAsync(temporaryPath, json, new System.Text.UTF8Encoding(false));
+        var json = JsonSerializer.Serialize(result, new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true });
+        await File.WriteAllTextAsync(temporaryPath, json, new UTF8Encoding(false));
         File.Move(temporaryPath, outputPath, true);
         Console.WriteLine(outputPath);
         return;

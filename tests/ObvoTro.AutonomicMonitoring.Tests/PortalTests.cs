@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ObvoTro.AutonomicMonitoring;
 
 namespace ObvoTro.AutonomicMonitoring.Tests;
 

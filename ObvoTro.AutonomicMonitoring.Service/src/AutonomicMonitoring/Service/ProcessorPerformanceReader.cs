@@ -1,8 +1,4 @@
-using System.Management;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using ObvoTro.AutonomicMonitoring.Common;
 
 namespace ObvoTro.AutonomicMonitoring.Service;
 

@@ -1,8 +1,4 @@
 using ObvoTro.AutonomicMonitoring.Contracts;
-using System.Management;
-using System.Security.Cryptography;
-using System.ServiceProcess;
-using System.Text.Json;
 
 namespace ObvoTro.HardwareMonitoring.Service;
 

@@ -1,15 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Runtime.Versioning;
-using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Runtime.CompilerServices;
-using ObvoTro.AutonomicMonitoring.Common;
-
 namespace ObvoTro.HardwareMonitoring.Service;
 
 /// <summary>

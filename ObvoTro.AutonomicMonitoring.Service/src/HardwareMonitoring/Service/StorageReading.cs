@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ObvoTro.HardwareMonitoring.Service
 {
     /// <summary>One parsed disk reading. Immutable.</summary>

@@ -1,15 +1,5 @@
 using ObvoTro.AutonomicMonitoring;
-using ObvoTro.AutonomicMonitoring.Contracts;
-using ObvoTro.HardwareMonitoring.Service;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.DependencyInjection;
-using System.Management;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 namespace ObvoTro.HardwareMonitoring.Service;
 
 /// <summary>
