@@ -14,8 +14,6 @@ internal sealed class MainForm : Form
         Restart
     }
 
-    private const string ServiceName = "ObvoTroAutonomicMonitoringAgent";
-
     private readonly AgentConfigurationStore _store;
     private readonly TextBox _portal;
     private readonly TextBox _username;
@@ -56,8 +54,8 @@ internal sealed class MainForm : Form
         _username = new TextBox { Dock = DockStyle.Fill };
         _password = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true };
         _organization = new TextBox { Dock = DockStyle.Fill, ReadOnly = true };
-        _monitoringInterval = new NumericUpDown { Minimum = 1, Maximum = 60, Width = 120 };
-        _inventoryInterval = new NumericUpDown { Minimum = 1, Maximum = 168, Width = 120 };
+        _monitoringInterval = new NumericUpDown { Minimum = AgentConstants.MinimumMonitoringIntervalMinutes, Maximum = AgentConstants.MaximumMonitoringIntervalMinutes, Width = 120 };
+        _inventoryInterval = new NumericUpDown { Minimum = AgentConstants.MinimumInventoryIntervalHours, Maximum = AgentConstants.MaximumInventoryIntervalHours, Width = 120 };
         _serviceState = new Label { AutoSize = true };
         _runtimeState = new Label { AutoSize = true };
         _lastCollection = new Label { AutoSize = true };
@@ -94,7 +92,7 @@ internal sealed class MainForm : Form
         _refreshReadiness = new Button { Text = "Повторить проверку", AutoSize = true };
         _timer = new System.Windows.Forms.Timer { Interval = 2000 };
 
-        Text = "ObvoTro Autonomic Monitoring Agent — Supermicro";
+        Text = AgentConstants.ProductName + " — Supermicro";
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size(900, 580);
         ClientSize = new Size(1000, 650);
@@ -181,7 +179,7 @@ internal sealed class MainForm : Form
         }
         panel.Controls.Add(new Label
         {
-            Text = "ObvoTro Autonomic Monitoring Agent" + Environment.NewLine +
+            Text = AgentConstants.ProductName + Environment.NewLine +
                    "Настройка автономного агента Supermicro",
             AutoSize = true,
             Font = new Font(Font.FontFamily, 12, FontStyle.Bold),
@@ -385,7 +383,7 @@ internal sealed class MainForm : Form
             _testedIdentity = result.Identity;
             _organization.Text = result.Identity.OrganizationName ?? string.Empty;
             MessageBox.Show("Подключение успешно. Организация: " + result.Identity.OrganizationName,
-                "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         });
     }
 
@@ -441,7 +439,7 @@ internal sealed class MainForm : Form
             // persist.
             _password.Clear();
             MessageBox.Show("Настройки сохранены. Служба применит их не позднее чем через 15 секунд.",
-                "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         });
     }
 
@@ -455,7 +453,7 @@ internal sealed class MainForm : Form
             {
                 throw new InvalidOperationException("Сначала сохраните настройки и выполните авторизацию.");
             }
-            using var service = new ServiceController(ServiceName);
+            using var service = new ServiceController(AgentConstants.ServiceName);
             if (service.Status != ServiceControllerStatus.Running)
             {
                 throw new InvalidOperationException("Служба не запущена.");
@@ -484,13 +482,13 @@ internal sealed class MainForm : Form
         password = _password.Text;
         if (!PortalAddress.TryNormalize(_portal.Text, out portal))
         {
-            MessageBox.Show("Укажите корректный HTTPS-адрес в домене obvotro.example.", "ObvoTro Autonomic Monitoring Agent",
+            MessageBox.Show("Укажите корректный HTTPS-адрес в домене obvotro.example.", AgentConstants.ProductName,
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
         if (string.IsNullOrWhiteSpace(username) || (requirePassword && string.IsNullOrWhiteSpace(password)))
         {
-            MessageBox.Show("Укажите логин и пароль.", "ObvoTro Autonomic Monitoring Agent",
+            MessageBox.Show("Укажите логин и пароль.", AgentConstants.ProductName,
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
@@ -501,7 +499,7 @@ internal sealed class MainForm : Form
     {
         await WithBusyUiAsync(async () =>
         {
-            using var service = new ServiceController(ServiceName);
+            using var service = new ServiceController(AgentConstants.ServiceName);
             service.Refresh();
             // Stopping is skipped when the service is already stopped or stopping, because a Stop
             // call in those states is not needed.
@@ -538,7 +536,7 @@ internal sealed class MainForm : Form
         {
             // Every failure in an action, including the InvalidOperationException guards, reaches
             // the user as one error dialog; nothing is rethrown to the click handler.
-            MessageBox.Show(ex.Message, "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(ex.Message, AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
@@ -561,7 +559,7 @@ internal sealed class MainForm : Form
     {
         try
         {
-            using var service = new ServiceController(ServiceName);
+            using var service = new ServiceController(AgentConstants.ServiceName);
             _serviceState.Text = ServiceStatusText(service.Status);
             _serviceRunning = service.Status == ServiceControllerStatus.Running;
             _start.Enabled = service.Status == ServiceControllerStatus.Stopped;
@@ -701,7 +699,7 @@ internal sealed class MainForm : Form
             // The address is opened by the shell's default handler; a launch failure is shown in a
             // dialog and does not crash the form.
             try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         };
         return link;
     }
@@ -718,7 +716,7 @@ internal sealed class MainForm : Form
                 if (!File.Exists(path)) throw new FileNotFoundException("Файл лицензионного соглашения не найден.", path);
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             }
-            catch (Exception ex) { MessageBox.Show(ex.Message, "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         };
         return link;
     }

@@ -35,11 +35,11 @@ internal static class Program
             }
             catch (System.ComponentModel.Win32Exception exception) when (exception.NativeErrorCode == 1223)
             {
-                MessageBox.Show("Запуск отменён. Для настройки агента требуются права администратора.", "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Запуск отменён. Для настройки агента требуются права администратора.", AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception exception)
             {
-                MessageBox.Show("Не удалось запросить права администратора: " + exception.Message, "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Не удалось запросить права администратора: " + exception.Message, AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             // The non-elevated instance always exits here, whether the relaunch started or failed.
@@ -64,7 +64,7 @@ internal static class Program
                 // Ignore logging failures.
             }
 
-            MessageBox.Show("Мастер настроек завершился с ошибкой: " + exception.Message, "ObvoTro Autonomic Monitoring Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("Мастер настроек завершился с ошибкой: " + exception.Message, AgentConstants.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -9,7 +9,7 @@ using System.Text.Json;
 // Runs below normal priority so monitoring yields CPU to the host's own workloads.
 try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal; } catch { /* Host policy can deny priority changes. */ }
 var builder = Host.CreateApplicationBuilder(args);
-builder.Services.AddWindowsService(options => options.ServiceName = "ObvoTroAutonomicMonitoringAgent");
+builder.Services.AddWindowsService(options => options.ServiceName = AgentConstants.ServiceName);
 builder.Services.AddSingleton<AgentConfigurationStore>();
 builder.Services.AddSingleton<AgentOutbox>();
 builder.Services.AddSingleton<AgentRuntimeStatusStore>();

@@ -39,8 +39,8 @@ public sealed class AgentConfigurationStore
             DisplayName: ReadString(key, "DisplayName"),
             OrganizationName: ReadString(key, "OrganizationName"),
             DeviceId: deviceId,
-            MonitoringIntervalMinutes: ReadInt32(key, "MonitoringIntervalMinutes", AgentConstants.DefaultMonitoringIntervalMinutes, 1, 60),
-            InventoryIntervalHours: ReadInt32(key, "InventoryIntervalHours", AgentConstants.DefaultInventoryIntervalHours, 1, 168),
+            MonitoringIntervalMinutes: ReadInt32(key, "MonitoringIntervalMinutes", AgentConstants.DefaultMonitoringIntervalMinutes, AgentConstants.MinimumMonitoringIntervalMinutes, AgentConstants.MaximumMonitoringIntervalMinutes),
+            InventoryIntervalHours: ReadInt32(key, "InventoryIntervalHours", AgentConstants.DefaultInventoryIntervalHours, AgentConstants.MinimumInventoryIntervalHours, AgentConstants.MaximumInventoryIntervalHours),
             LastAuthenticatedAt: ReadDateTimeOffset(key, "LastAuthenticatedAt"));
     }
 
@@ -72,8 +72,8 @@ public sealed class AgentConfigurationStore
         SetOptionalString(key, "DisplayName", configuration.DisplayName);
         SetOptionalString(key, "OrganizationName", configuration.OrganizationName);
         key.SetValue("DeviceId", configuration.DeviceId.Trim(), RegistryValueKind.String);
-        key.SetValue("MonitoringIntervalMinutes", Math.Clamp(configuration.MonitoringIntervalMinutes, 1, 60), RegistryValueKind.DWord);
-        key.SetValue("InventoryIntervalHours", Math.Clamp(configuration.InventoryIntervalHours, 1, 168), RegistryValueKind.DWord);
+        key.SetValue("MonitoringIntervalMinutes", Math.Clamp(configuration.MonitoringIntervalMinutes, AgentConstants.MinimumMonitoringIntervalMinutes, AgentConstants.MaximumMonitoringIntervalMinutes), RegistryValueKind.DWord);
+        key.SetValue("InventoryIntervalHours", Math.Clamp(configuration.InventoryIntervalHours, AgentConstants.MinimumInventoryIntervalHours, AgentConstants.MaximumInventoryIntervalHours), RegistryValueKind.DWord);
         // Round-trip format "O" keeps the offset so ReadDateTimeOffset restores the same instant.
         SetOptionalString(key, "LastAuthenticatedAt", configuration.LastAuthenticatedAt?.ToString("O"));
     }

@@ -15,7 +15,7 @@ public static class AgentConstants
     public const int DefaultMonitoringIntervalMinutes = 5;
     public const int DefaultInventoryIntervalHours = 6;
     /// <summary>
-    /// These bounds match the literals Load and Save clamp with; keep both in step.
+    /// The stored intervals are clamped to these bounds, and the wizard accepts no value outside them.
     /// </summary>
     public const int MinimumMonitoringIntervalMinutes = 1;
     public const int MaximumMonitoringIntervalMinutes = 60;
