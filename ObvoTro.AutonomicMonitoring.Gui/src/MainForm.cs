@@ -581,7 +581,7 @@ internal sealed class MainForm : Form
         var outboxCount = outbox.Count;
         _queue.Text = $"{outboxCount} пак.; {FormatBytes(outbox.Bytes)}";
         // A non-empty queue disables manual sends here as well. This covers the case where the
-        // status file is absent and the method returns before line 565.
+        // status file is absent and the method returns before the final send-button check below.
         if (outboxCount > 0)
         {
             _manualState.Text = $"В очереди — {outboxCount} пак.";

@@ -68,7 +68,7 @@ if (captureIndex >= 0)
     {
         // Removes the temporary file if serialisation or writing failed; after a successful move
         // it no longer exists.
-        try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); } catch { /* Diagnostics must not remain failure forensic state. */ }
+        try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); } catch { /* A failed cleanup must not hide the capture's own result. */ }
     }
 }
 // Without the capture flag the same configured builder runs as the long-lived service.

@@ -135,7 +135,7 @@ internal sealed class WindowsDefenderCollector
             using EventLogReader reader = new(query);
             // The cap counts only kept records, so at most 256 events are returned; because the
             // read runs newest-first, those are the 256 most recent within the window.
-            for (; records.Count < 256; )
+            while (records.Count < 256)
             {
                 using EventRecord? record = reader.ReadEvent();
                 if (record is null)
